@@ -101,7 +101,6 @@ namespace Grasshopper.Kernel
         {
             Name = name;
             NickName = nickname;
-            Description = description;
             Category = category;
             SubCategory = subCategory;
             RegisterInputParams(new GH_InputParamManager(Params.Input));
@@ -110,7 +109,6 @@ namespace Grasshopper.Kernel
 
         public string Name { get; }
         public string NickName { get; }
-        public string Description { get; }
         public string Category { get; }
         public string SubCategory { get; }
         public string Message { get; set; }
@@ -221,27 +219,21 @@ namespace Grasshopper.Kernel.Data
 namespace Grasshopper
 {
     /// <summary>
-    /// Items in branches, each branch under its path, in the order the branches were made.
+    /// Items in branches, each branch under its path.
     /// </summary>
     public class DataTree<T> : IGH_DataTree
     {
-        private readonly List<GH_Path> paths = new List<GH_Path>();
         private readonly Dictionary<GH_Path, List<T>> branches = new Dictionary<GH_Path, List<T>>();
 
         public void Add(T data, GH_Path path)
         {
-            if (!branches.TryGetValue(path, out var branch))
-            {
-                branches[path] = branch = new List<T>();
-                paths.Add(path);
-            }
+            if (!branches.TryGetValue(path, out var branch)) branches[path] = branch = new List<T>();
             branch.Add(data);
         }
 
-        public IList<GH_Path> Paths => paths;
-        public int BranchCount => paths.Count;
+        public int BranchCount => branches.Count;
         public int DataCount => branches.Values.Sum(b => b.Count);
         public List<T> Branch(GH_Path path) => branches[path];
-        public List<T> AllData() => paths.SelectMany(p => branches[p]).ToList();
+        public List<T> AllData() => branches.Values.SelectMany(b => b).ToList();
     }
 }
