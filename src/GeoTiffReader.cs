@@ -49,7 +49,12 @@ namespace LorviVex
     {
         private const TiffTag ModelPixelScale = (TiffTag)33550;
         private const TiffTag ModelTiepoint = (TiffTag)33922;
-        private static readonly Tiff.TiffExtendProc parentExtender = Tiff.SetTagExtender(RegisterGeoTiffTags);
+        private static readonly Tiff.TiffExtendProc parentExtender;
+
+        static GeoTiffReader()
+        {
+            parentExtender = Tiff.SetTagExtender(RegisterGeoTiffTags);
+        }
 
         /// <summary>
         /// Makes the GeoTIFF tags known to LibTiff, which reads unknown tags only with a warning.
