@@ -52,10 +52,10 @@ app.MapGet("/sites/{id}/climate/{kind}", (string id, string kind) =>
     var dir = SiteDir(id);
     if (dir == null) return Results.NotFound();
     // time, dry-bulb C, wet-bulb C, wind direction deg, wind speed m/s
+    double Number(string text) => double.Parse(text, CultureInfo.InvariantCulture);
     var hours = File.ReadLines(Path.Combine(dir, "weather.csv")).Skip(1).Select(line => line.Split(','))
-        .Select(f => (time: DateTime.Parse(f[0], CultureInfo.InvariantCulture), dryBulb: double.Parse(f[1], CultureInfo.InvariantCulture),
-            wetBulb: double.Parse(f[2], CultureInfo.InvariantCulture), direction: double.Parse(f[3], CultureInfo.InvariantCulture),
-            speed: double.Parse(f[4], CultureInfo.InvariantCulture)))
+        .Select(f => (time: DateTime.Parse(f[0], CultureInfo.InvariantCulture), dryBulb: Number(f[1]), wetBulb: Number(f[2]),
+            direction: Number(f[3]), speed: Number(f[4])))
         .ToList();
     var dryBulbsDescending = hours.Select(h => h.dryBulb).OrderDescending().ToList();
     // Dry-bulb exceeded by the given fraction of hours
