@@ -382,9 +382,10 @@ namespace LorviVex.Components
                     };
                     DA.SetData("ClimateDataJSON", combinedJson.ToString());
                 }
-                catch
+                catch (Exception ex)
                 {
                     // Climate data fetch failed - outputs remain with default/empty values
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Climate data: {ex.Message}");
                 }
 
                 int totalGeometry = sitesFeatures.Count + cadastralFeatures.Count + buildableFeatures.Count +

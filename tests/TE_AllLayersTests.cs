@@ -157,10 +157,13 @@ namespace LorviVex.Tests
         }
 
         [Fact]
-        public void SiteWithoutNoiseCoverageWarnsAndKeepsItsOtherOutputs()
+        public void SiteWithoutNoiseOrWeatherDataWarnsAndKeepsItsOtherOutputs()
         {
             var component = Run("tartu-edge");
-            Assert.StartsWith("Noise emission: ", Assert.Single(component.RuntimeMessages(GH_RuntimeMessageLevel.Warning)));
+            var warnings = component.RuntimeMessages(GH_RuntimeMessageLevel.Warning);
+            Assert.Equal(2, warnings.Count);
+            Assert.StartsWith("Noise emission: ", warnings[0]);
+            Assert.StartsWith("Climate data: ", warnings[1]);
             Assert.Null(Output<Mesh>(component, "NoiseEmissionDay"));
             Assert.Equal(12, Output<Mesh>(component, "ElevationMesh").Vertices.Count);
             Assert.Single(Output<List<Curve>>(component, "SiteBoundaries"));

@@ -50,7 +50,8 @@ app.MapGet("/sites/{id}/coverages/{coverageId}", (string id, string coverageId) 
 app.MapGet("/sites/{id}/climate/{kind}", (string id, string kind) =>
 {
     var dir = SiteDir(id);
-    if (dir == null) return Results.NotFound();
+    // No climate for a site without hourly observations
+    if (dir == null || !File.Exists(Path.Combine(dir, "weather.csv"))) return Results.NotFound();
     // time, dry-bulb C, wet-bulb C, wind direction deg, wind speed m/s
     double Number(string text) => double.Parse(text, CultureInfo.InvariantCulture);
     var hours = File.ReadLines(Path.Combine(dir, "weather.csv")).Skip(1).Select(line => line.Split(','))
