@@ -50,11 +50,12 @@ app.MapGet("/sites/{id}/coverages/{coverageId}", (string id, string coverageId) 
 app.MapGet("/sites/{id}/climate/{kind}", (string id, string kind) =>
 {
     var dir = SiteDir(id);
-    // No climate for a site without hourly observations
-    if (dir == null || !File.Exists(Path.Combine(dir, "weather.csv"))) return Results.NotFound();
+    var weather = dir == null ? null : Path.Combine(dir, "weather.csv");
+    // No climate for an unknown site or one without hourly observations
+    if (!File.Exists(weather)) return Results.NotFound();
     // time, dry-bulb C, wet-bulb C, wind direction deg, wind speed m/s
     double Number(string text) => double.Parse(text, CultureInfo.InvariantCulture);
-    var hours = File.ReadLines(Path.Combine(dir, "weather.csv")).Skip(1).Select(line => line.Split(','))
+    var hours = File.ReadLines(weather).Skip(1).Select(line => line.Split(','))
         .Select(f => (time: DateTime.Parse(f[0], CultureInfo.InvariantCulture), dryBulb: Number(f[1]), wetBulb: Number(f[2]),
             direction: Number(f[3]), speed: Number(f[4])))
         .ToList();
