@@ -47,8 +47,6 @@ namespace LorviVex
     /// </summary>
     public static class GeoTiffReader
     {
-        private const TiffTag ModelPixelScale = (TiffTag)33550;
-        private const TiffTag ModelTiepoint = (TiffTag)33922;
         private static readonly Tiff.TiffExtendProc parentExtender;
 
         static GeoTiffReader()
@@ -63,8 +61,8 @@ namespace LorviVex
         {
             tiff.MergeFieldInfo(new[]
             {
-                new TiffFieldInfo(ModelPixelScale, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
-                new TiffFieldInfo(ModelTiepoint, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint")
+                new TiffFieldInfo(TiffTag.GEOTIFF_MODELPIXELSCALETAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
+                new TiffFieldInfo(TiffTag.GEOTIFF_MODELTIEPOINTTAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint")
             }, 2);
             parentExtender?.Invoke(tiff);
         }
@@ -75,8 +73,8 @@ namespace LorviVex
             {
                 if (tiff == null) throw new InvalidDataException("Not a TIFF file");
 
-                var scale = tiff.GetField(ModelPixelScale)[1].ToDoubleArray();
-                var tiepoint = tiff.GetField(ModelTiepoint)[1].ToDoubleArray();
+                var scale = tiff.GetField(TiffTag.GEOTIFF_MODELPIXELSCALETAG)[1].ToDoubleArray();
+                var tiepoint = tiff.GetField(TiffTag.GEOTIFF_MODELTIEPOINTTAG)[1].ToDoubleArray();
                 var data = new GeoTiffData
                 {
                     Width = tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt(),

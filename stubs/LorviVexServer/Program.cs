@@ -118,8 +118,8 @@ static byte[] EncodeGeoTiff(JsonNode grid)
         // LibTiff writes only the tags it knows: register ModelPixelScale and ModelTiepoint
         tiff.MergeFieldInfo(new[]
         {
-            new TiffFieldInfo((TiffTag)33550, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
-            new TiffFieldInfo((TiffTag)33922, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint")
+            new TiffFieldInfo(TiffTag.GEOTIFF_MODELPIXELSCALETAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
+            new TiffFieldInfo(TiffTag.GEOTIFF_MODELTIEPOINTTAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint")
         }, 2);
         tiff.SetField(TiffTag.IMAGEWIDTH, width);
         tiff.SetField(TiffTag.IMAGELENGTH, height);
@@ -129,8 +129,8 @@ static byte[] EncodeGeoTiff(JsonNode grid)
         tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
         tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
         tiff.SetField(TiffTag.ROWSPERSTRIP, height);
-        tiff.SetField((TiffTag)33550, 3, new[] { cell, cell, 0.0 });
-        tiff.SetField((TiffTag)33922, 6, new[] { 0, 0, 0, (double)grid["x"]!, (double)grid["y"]!, 0 });
+        tiff.SetField(TiffTag.GEOTIFF_MODELPIXELSCALETAG, 3, new[] { cell, cell, 0.0 });
+        tiff.SetField(TiffTag.GEOTIFF_MODELTIEPOINTTAG, 6, new[] { 0, 0, 0, (double)grid["x"]!, (double)grid["y"]!, 0 });
         for (int row = 0; row < height; row++)
         {
             var line = new byte[width * bands.Length * 4];
