@@ -593,10 +593,9 @@ namespace LorviVex.Components
                     if (float.IsNaN(v) || v < -1000)
                     {
                         // No data - gray
-                        int g = 128;
-                        r = g;
-                        green = g;
-                        b = g;
+                        r = 128;
+                        green = 128;
+                        b = 128;
                     }
                     else if (v < 0)
                     {
