@@ -344,7 +344,7 @@ namespace LorviVex.Components
                             int dirIdx = bin["directionIndex"]?.Value<int>() ?? 0;
                             int speedBin = bin["speedBin"]?.Value<int>() ?? 0;
                             double freq = bin["frequencyPct"]?.Value<double>() ?? 0;
-                            var path = new Grasshopper.Kernel.Data.GH_Path(dirIdx, speedBin);
+                            var path = new GH_Path(dirIdx, speedBin);
                             windTree.Add(freq, path);
                         }
                     }
