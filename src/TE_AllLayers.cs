@@ -364,14 +364,14 @@ namespace LorviVex.Components
                     // Parse assist hours
                     var assistRoot = JObject.Parse(assistHoursJson);
                     var yearData = assistRoot["yearOverYear"] as JArray;
-                    int totalAssistHours = 0;
+                    int assistHoursPerYear = 0;
                     if (yearData != null && yearData.Count > 0)
                     {
                         int sum = 0;
                         foreach (var yr in yearData) sum += yr["hoursAbove26C"]?.Value<int>() ?? 0;
-                        totalAssistHours = sum / yearData.Count;
+                        assistHoursPerYear = sum / yearData.Count;
                     }
-                    DA.SetData("AssistHoursAbove26C", totalAssistHours);
+                    DA.SetData("AssistHoursAbove26C", assistHoursPerYear);
 
                     // Raw JSON output (combined)
                     var combinedJson = new JObject
